@@ -70,11 +70,11 @@ namespace DbUpdater
             m_configuration = new Configuration();
 
             IDictionary dict = new Hashtable();
-            dict["hibernate.connection.provider"] = "NHibernate.Connection.DriverConnectionProvider";
-            dict["hibernate.dialect"] = this.SqlDialect;
-            dict["hibernate.connection.driver_class"] = this.SqlDriver;
-            dict["hibernate.connection.connection_string"] = m_connectionString;
-            dict["hibernate.query.substitutions"] = "true 1, false 0, yes 1, no 0";
+            dict["connection.provider"] = "NHibernate.Connection.DriverConnectionProvider";
+            dict["dialect"] = this.SqlDialect;
+            dict["connection.driver_class"] = this.SqlDriver;
+            dict["connection.connection_string"] = m_connectionString;
+            dict["query.substitutions"] = "true 1, false 0, yes 1, no 0";
             dict["show_sql"] = true;
 
             foreach (DictionaryEntry prop in dict)
@@ -149,14 +149,14 @@ namespace DbUpdater
             // throws.
             m_postAlways = Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings.Get("post-script-always-apply"));
 
-            // A missing setting is null, and this line throws instead of using the default.
-            if (m_filePrefix.Length == 0)
+            // A missing setting is null and takes the default just as an empty one does.
+            if (string.IsNullOrEmpty(m_filePrefix))
             {
                 m_filePrefix = kDefaultPrefix_ChangeScripts;
                 Program.log(string.Format("Sql change file prefix is required. Value is not specified. Using default value : {0}", kDefaultPrefix_ChangeScripts));
             }
 
-            if (m_postPrefix.Length == 0)
+            if (string.IsNullOrEmpty(m_postPrefix))
             {
                 m_postPrefix = kDefaultPrefix_PostScripts;
                 Program.log(string.Format("Post script file prefix is required. Value is not specified. Using default value : {0}", kDefaultPrefix_PostScripts));
@@ -299,10 +299,10 @@ namespace DbUpdater
                 // The parts are stored as strings, so ascending text order matches number order
                 // only when they are stored zero-padded. Id breaks ties so the newest duplicate
                 // comes last.
-                crit.AddOrder(NHibernate.Expression.Order.Asc("Major")); 
-                crit.AddOrder(NHibernate.Expression.Order.Asc("Minor")); 
-                crit.AddOrder(NHibernate.Expression.Order.Asc("Revision"));
-                crit.AddOrder(NHibernate.Expression.Order.Asc("Id"));
+                crit.AddOrder(NHibernate.Criterion.Order.Asc("Major")); 
+                crit.AddOrder(NHibernate.Criterion.Order.Asc("Minor")); 
+                crit.AddOrder(NHibernate.Criterion.Order.Asc("Revision"));
+                crit.AddOrder(NHibernate.Criterion.Order.Asc("Id"));
                 versions=crit.List();
 
             }
@@ -396,7 +396,7 @@ namespace DbUpdater
             // A relative location is resolved against the working directory, not the exe folder.
             if (!Path.IsPathRooted(scriptsLocation))
             {
-                scriptsLocation = Path.GetFullPath(Path.Combine(Environment.CurrentDirectory, this.SqlScriptsLocation));
+                scriptsLocation = Path.GetFullPath(Path.Combine(System.Environment.CurrentDirectory, this.SqlScriptsLocation));
             }
 
             if (!Directory.Exists(scriptsLocation))
@@ -564,9 +564,9 @@ namespace DbUpdater
             bool confirmed = false;
             Console.WriteLine(string.Format("{0} [y = yes | n = no] (no)",question));
             string user_input = Console.ReadLine();
-            // Only "y" in any case confirms. Any other input means no. ReadLine returns null at
-            // end of input, and ToLowerInvariant then throws.
-            if (user_input.ToLowerInvariant() == "y".ToLowerInvariant())
+            // Only "y" in any case confirms. Any other input means no, and so does end of input,
+            // where ReadLine returns null.
+            if (user_input != null && user_input.ToLowerInvariant() == "y".ToLowerInvariant())
             {
                 confirmed = true;
             }
