@@ -107,8 +107,7 @@ namespace DbUpdater.Tests
         /// </summary>
         private string programWithSetting(string key, string value)
         {
-            string dir = Path.Combine(m_scripts, "program");
-            Directory.CreateDirectory(dir);
+            string dir = Directory.CreateDirectory(Path.Combine(m_scripts, Guid.NewGuid().ToString("N"))).FullName;
             foreach (string file in Directory.GetFiles(m_programDir))
             {
                 File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
@@ -248,12 +247,10 @@ namespace DbUpdater.Tests
             change("post.01.sql");
 
             Assert.Equal(9, updateWith(programWithSetting("file-prefix", "Post"), "").exitCode);
-            Directory.Delete(Path.Combine(m_scripts, "program"), true);
 
             var defaulted = updateWith(programWithSetting("file-prefix", null), "", "/confirm:false");
             Assert.Contains("Using default value : db", defaulted.output);
             Assert.Equal("db.01.00.0001.sql,post.01.sql", items());
-            Directory.Delete(Path.Combine(m_scripts, "program"), true);
 
             Assert.Contains("No updates available.", updateWith(programWithSetting("post-script-always-apply", "true"), "").output);
             Assert.Equal("db.01.00.0001.sql,post.01.sql,post.01.sql", items());
