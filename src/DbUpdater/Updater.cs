@@ -420,6 +420,15 @@ namespace DbUpdater
             // This query needs the version table, so it must follow the script above.
             IList versions = getVersionsList();
             SortedList sortedList = getSqlFiles(scriptsLocation, this.FilePattern);
+            // Only names that give a version are change scripts. The others are neither offered
+            // nor run, as they could not be recorded.
+            for (int index = sortedList.Count - 1; index >= 0; index--)
+            {
+                if (getVersion(sortedList.GetKey(index).ToString()) == null)
+                {
+                    sortedList.RemoveAt(index);
+                }
+            }
             
             if (versions.Count == 0)
             {
@@ -594,8 +603,7 @@ namespace DbUpdater
                 {
                     SchemaVersion ver = new SchemaVersion();
                     ver.ScriptName = Path.GetFileName(fileName);
-                    // Assumes prefix.major.minor.revision.extension. A matched name with fewer
-                    // parts throws here after its script has already run.
+                    // Execute keeps only names of the form prefix.major.minor.revision.extension.
                     string[] arr = ver.ScriptName.Split(".".ToCharArray());
                     ver.Major = arr[1];
                     ver.Minor = arr[2];
@@ -657,6 +665,10 @@ namespace DbUpdater
             {
                 Program.log(ex.ToString());
                 throw;
+            }
+            finally
+            {
+                p.Dispose();
             }
         }
     }

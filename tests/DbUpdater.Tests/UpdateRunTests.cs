@@ -180,6 +180,7 @@ namespace DbUpdater.Tests
             change("db.01.00.0000.sql");
             change("db.01.01.0000.sql");
             change("db.01.00.0002.sql");
+            change("db.01.sql");
             change("post.01.sql");
 
             foreach (string answer in new[] { "n\n", "" })
