@@ -115,8 +115,7 @@ namespace DbUpdater
 
             if (m_appArgs.confirm.HasValue)
             {
-                // The value is known to exist here, so this conversion cannot see null.
-                this.ConfirmBeforeUpdate = Convert.ToBoolean(m_appArgs.confirm);
+                this.ConfirmBeforeUpdate = m_appArgs.confirm.Value;
             }
 
         }
@@ -575,7 +574,7 @@ namespace DbUpdater
             string user_input = Console.ReadLine();
             // Only "y" in any case confirms. Any other input means no, and so does end of input,
             // where ReadLine returns null.
-            if (user_input != null && user_input.ToLowerInvariant() == "y".ToLowerInvariant())
+            if (user_input != null && user_input.ToLowerInvariant() == "y")
             {
                 confirmed = true;
             }
