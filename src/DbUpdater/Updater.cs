@@ -432,8 +432,7 @@ namespace DbUpdater
             if (versions.Count == 0)
             {
                 Program.log("No version history found in the database.");
-                string baselineFile = "";
-                baselineFile = Path.GetFullPath(Path.Combine(scriptsLocation, m_baselineName));
+                string baselineFile = Path.GetFullPath(Path.Combine(scriptsLocation, m_baselineName));
                 if (File.Exists(baselineFile))
                 {
                     this.executeSqlScript(baselineFile);
@@ -637,8 +636,7 @@ namespace DbUpdater
             Program.log(string.Format("executing {0} ..", Path.GetFileName(sqlFile)));
             Process p = new Process();
             p.StartInfo.FileName = m_exeFile;
-            string exeArgsFilled = "";
-            exeArgsFilled = m_exeArgs.Replace("%SqlFile%", string.Format("{0}", sqlFile));
+            string exeArgsFilled = m_exeArgs.Replace("%SqlFile%", sqlFile);
             exeArgsFilled = exeArgsFilled.Replace("%UserName%", UserName);
             exeArgsFilled = exeArgsFilled.Replace("%Password%", Password);
 
